@@ -4,8 +4,8 @@ namespace NORRALIN.Calendar
 {
     public interface ICalendarRecordAccess
     {
-        GeneralCalendarRecord    GetGeneralCalendarRecordRef(NORRALIN.Basic.TUSString szCalendarID);
-        ResourceCalendarRecord   GetResourceCalendarRecordRef(NORRALIN.Basic.TUSString szResourceID);
+        GeneralCalendarRecord    GetGeneralCalendarRecordRef(TUSString szCalendarID);
+        ResourceCalendarRecord   GetResourceCalendarRecordRef(TUSString szResourceID);
         List<GeneralCalendarRecord>    GetGeneralCalendarRecordsRef();
         List<GeneralCalendarRecord>    GetGeneralCalendarRecordsDeepCopy();
     }

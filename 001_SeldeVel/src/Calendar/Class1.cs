@@ -1,4 +1,3 @@
-using NORRALIN.Basic;
 
 namespace NORRALIN.Calendar
 {
