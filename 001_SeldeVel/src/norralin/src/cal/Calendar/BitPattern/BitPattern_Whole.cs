@@ -62,6 +62,10 @@ namespace NORRALIN.Calendar
             int indexWholeCell = this._GetFloorIndex(atDateTime);
             Debug.Assert(0 <= indexWholeCell && indexWholeCell < m_Cells.Count);
             BitPattern_Whole._Cell post = m_Cells[indexWholeCell];
+            if (post.sharedDayPattern.ONTotalTicks != BDateTimeMisc.UnitTicks_1Day)
+            {
+                return post.OnTotalJustBeforeByDay;
+            }
             return post.OnTotalJustBeforeByDay + (atDateTime - post.date0000) / BDateTimeMisc.UnitTicks_1Day;
         }
         public bool FirstONWholeDay(ref CALPOSITION pos, out Int64 atDate0000)
@@ -1472,7 +1476,7 @@ namespace NORRALIN.Calendar
             if (!bCountFromEndOfMonth)
             {
                 busyDay = new DateTime(year1900_3500, month1_12, 1);
-                busyDay = new DateTime(this.ON_OFFSET2TIME(this.TIME2ON_OFFSET(busyDay.Ticks) + iOrdinal1_N - 1, 1));
+                busyDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(busyDay.Ticks) + iOrdinal1_N - 1, 1));
                 if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
                 {
                     return busyDay.Ticks;
@@ -1483,7 +1487,7 @@ namespace NORRALIN.Calendar
             {
                 busyDay = new DateTime(year1900_3500, month1_12, 1);
                 busyDay = busyDay.AddMonths(1);
-                busyDay = new DateTime(this.ON_OFFSET2TIME(this.TIME2ON_OFFSET(busyDay.Ticks) - iOrdinal1_N, 1));
+                busyDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(busyDay.Ticks) - iOrdinal1_N, 1));
                 if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
                 {
                     return busyDay.Ticks;
@@ -1500,7 +1504,7 @@ namespace NORRALIN.Calendar
             if (!bCountFromEndOfMonth)
             {
                 busyDay = new DateTime(year1900_3500, month1_12, 1);
-                busyDay = new DateTime(this.OFF_OFFSET2TIME(this.TIME2OFF_OFFSET(busyDay.Ticks) + iOrdinal1_N - 1, 1));
+                busyDay = new DateTime(this.OFF_OFFSETByDay2TIME(this.TIME2OFF_OFFSETByDay(busyDay.Ticks) + iOrdinal1_N - 1, 1));
                 if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
                 {
                     return busyDay.Ticks;
@@ -1511,7 +1515,7 @@ namespace NORRALIN.Calendar
             {
                 busyDay = new DateTime(year1900_3500, month1_12, 1);
                 busyDay = busyDay.AddMonths(1);
-                busyDay = new DateTime(this.OFF_OFFSET2TIME(this.TIME2OFF_OFFSET(busyDay.Ticks) - iOrdinal1_N, 1));
+                busyDay = new DateTime(this.OFF_OFFSETByDay2TIME(this.TIME2OFF_OFFSETByDay(busyDay.Ticks) - iOrdinal1_N, 1));
                 if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
                 {
                     return busyDay.Ticks;
@@ -1527,14 +1531,8 @@ namespace NORRALIN.Calendar
             fromDate0000 -= (fromDate0000 % BDateTimeMisc.UnitTicks_1Day);
             CALPOSITION pos = default(CALPOSITION);
             Answers = new ReadOnlyBitPattern_Day[nHowManyDays];
-            if (!this.GoToFloorBorder(fromDate0000, ref pos))
-            {
-                for (int i = 0; i < nHowManyDays; ++i)
-                {
-                    Answers[i] = ReadOnlyBitPattern_Day.AllOFF;
-                }
-                return;
-            }
+            pos.indexWholeCell = (EnumCellIndex)this._GetFloorIndex(fromDate0000);
+            pos.nIndexLoopInDay = (Int32)((fromDate0000 - this.wholeCELLs(pos.indexWholeCell).date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
             int workCounter = 0;
             while ((int)pos.indexWholeCell < this.wholeCELLCount - 1 && workCounter < nHowManyDays)
             {
@@ -1733,7 +1731,7 @@ namespace NORRALIN.Calendar
             Int32 dayCELLLoopIdx = this.wholeCELLs(indexWholeCell).dayCELLCount - 1 - 1;
             this.wholeCELLs(indexWholeCell).sharedDayPattern._AdjustIndex(ref dayCELLLoopIdx);
             pos.indexDayCell = (BitPattern_Day.EnumCellIndex)dayCELLLoopIdx;
-            pos.atDateTime = this.wholeCELLs((Int32)pos.indexWholeCell).date0000;
+            pos.atDateTime = this.wholeCELLs((Int32)pos.indexWholeCell).date0000 + BDateTimeMisc.UnitTicks_1Day * pos.nIndexLoopInDay + this.wholeCELLs(indexWholeCell).dayCELLs(pos.indexDayCell).fromTime;
             pos.Event = EnumCalEvent.EventOnFinish;
             return true;
         }
