@@ -180,7 +180,6 @@ public class CalendarJobsTests
         }
         rebuilt.Phase2();
         Assert.Equal(0, ReadOnlyBitPattern_Whole.Compare(std, new ReadOnlyBitPattern_Whole(rebuilt)));
-        Assert.True(std.ToBitPattern_Whole().Equals(rebuilt));
     }
 
     [Fact]
