@@ -203,6 +203,7 @@ public class CalendarJobsTests
         CalKey std = Key(STD);
         MultiCalendar mc = new MultiCalendar();
         mc.Phase0();
+        Assert.True(mc.IsRest(At(5, 4, 12, 30), m_pool, std));
         mc.Phase1(std, EnumDuSegmentBorder.SetupI_ES, 0, 0, EnumDuSegmentBorder.TidyI_EF, 0);
         mc.Phase1(Key(NIGHT), EnumDuSegmentBorder.Du_ES, 0, 0, EnumDuSegmentBorder.Du_EF, 0);
         long es, ef, du;
@@ -218,6 +219,10 @@ public class CalendarJobsTests
         Assert.Equal(Hours(2), du);
 
         Assert.Equal(At(5, 4, 11), mc.DatePlusMinutes(At(5, 4, 9), Hours(2), m_pool, std, 0));
+        Assert.Equal(At(5, 4, 15), mc.DatePlusMinutes(At(5, 4, 11), Hours(3), m_pool, std, 0));
+        Assert.Equal(At(5, 4, 15), mc.DatePlusMinutes(At(5, 4, 11), Hours(3), m_pool, std, 1));
+        Assert.Equal(At(5, 4, 9), mc.DatePlusMinutes(At(5, 4, 11), -Hours(2), m_pool, std, 1));
+        Assert.Equal(At(5, 1, 18), mc.DatePlusMinutes(At(5, 4, 11), -Hours(2), m_pool, std, 0));
         Assert.Equal(Hours(4), mc.DateMinusDate(At(5, 4, 9), At(5, 4, 14), m_pool, std));
         Assert.False(mc.IsRest(At(5, 4, 9, 30), m_pool, std));
         Assert.False(mc.IsRest(At(5, 4, 11), m_pool, std));

@@ -99,7 +99,7 @@ namespace NORRALIN.Calendar
                             if (dtBuffer <= m_recPhase2[i].dateFinish)
                             {
                                 sc.SelectCalendar(m_recPhase2[i].ptn);
-                                duPhase2 = m_recPhase2[i].du;
+                                duPhase2 = sc.DateMinusDate(m_recPhase2[i].dateFinish, dtBuffer);
                                 if (duToAdd <= duPhase2)
                                 {
                                     return sc.DatePlusMinutes(dtBuffer, duToAdd, 0);
@@ -155,7 +155,7 @@ namespace NORRALIN.Calendar
                             if (dtBuffer < m_recPhase2[i].dateFinish)
                             {
                                 sc.SelectCalendar(m_recPhase2[i].ptn);
-                                duPhase2 = m_recPhase2[i].du;
+                                duPhase2 = sc.DateMinusDate(m_recPhase2[i].dateFinish, dtBuffer);
                                 if (duToAdd < duPhase2)
                                 {
                                     return sc.DatePlusMinutes(dtBuffer, duToAdd, 1);
@@ -214,7 +214,7 @@ namespace NORRALIN.Calendar
                             if (m_recPhase2[i].dateStart <= dtBuffer)
                             {
                                 sc.SelectCalendar(m_recPhase2[i].ptn);
-                                duPhase2 = m_recPhase2[i].du;
+                                duPhase2 = sc.DateMinusDate(dtBuffer, m_recPhase2[i].dateStart);
                                 if (duToAdd <= duPhase2)
                                 {
                                     return sc.DatePlusMinutes(dtBuffer, -duToAdd, 1);
@@ -270,7 +270,7 @@ namespace NORRALIN.Calendar
                             if (m_recPhase2[i].dateStart < dtBuffer)
                             {
                                 sc.SelectCalendar(m_recPhase2[i].ptn);
-                                duPhase2 = m_recPhase2[i].du;
+                                duPhase2 = sc.DateMinusDate(dtBuffer, m_recPhase2[i].dateStart);
                                 if (duToAdd < duPhase2)
                                 {
                                     return sc.DatePlusMinutes(dtBuffer, -duToAdd, 0);
@@ -306,6 +306,11 @@ namespace NORRALIN.Calendar
             else
             {
                 fmlta = 1;
+            }
+            if (m_recPhase2.Count == 0)
+            {
+                sc.SelectCalendar(Pool, keyBackground);
+                return sc.DateMinusDate(atDateTime2, atDateTime1) * fmlta;
             }
             long result;
             if (atDateTime1 < m_SetupI_ES)
@@ -849,6 +854,7 @@ namespace NORRALIN.Calendar
             {
                 case EnumGNI.TooSmall:
                 case EnumGNI.TooBig:
+                case EnumGNI.Unknown:
                     sc.SelectCalendar(Pool, keyBackground);
                     break;
                 default:
