@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 using Xunit;
 using NORRALIN;
 using NORRALIN.Calendar;
@@ -160,6 +161,11 @@ public class BalanceDocumentTests : IDisposable
         Assert.Equal(0, wholeDay.timeFrom.Ticks);
         Assert.Equal(TimeSpan.TicksPerDay, wholeDay.timeTo.Ticks);
         Assert.Equal(-1, wholeDay.dayOfWeek.ToInt());
+
+        XmlSerializer xs = new XmlSerializer(typeof(BDayOfWeek));
+        StringWriter everyDay = new StringWriter();
+        xs.Serialize(everyDay, new BDayOfWeek());
+        Assert.Equal(-1, ((BDayOfWeek)xs.Deserialize(new StringReader(everyDay.ToString()))).ToInt());
     }
 
     [Fact]

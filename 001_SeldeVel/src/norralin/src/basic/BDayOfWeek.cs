@@ -7,7 +7,7 @@ namespace NORRALIN
 {
     /// <summary>
     /// Day of week, 0..6 = Sunday..Saturday as System.DayOfWeek; -1 = every day, which is its default.
-    /// Written by XmlSerializer as the plain text of its element (the day's name).
+    /// Written by XmlSerializer as the plain text of its element (the day's name; empty for every day).
     /// </summary>
     public struct BDayOfWeek : IXmlSerializable
     {
@@ -33,11 +33,12 @@ namespace NORRALIN
         }
         void IXmlSerializable.ReadXml(XmlReader reader)
         {
-            this = (BDayOfWeek)(DayOfWeek)Enum.Parse(typeof(DayOfWeek), reader.ReadElementContentAsString());
+            string sz = reader.ReadElementContentAsString();
+            this = sz.Length == 0 ? new BDayOfWeek() : (BDayOfWeek)(DayOfWeek)Enum.Parse(typeof(DayOfWeek), sz);
         }
         void IXmlSerializable.WriteXml(XmlWriter writer)
         {
-            writer.WriteString(m_dayOfWeek.ToString());
+            writer.WriteString(m_bSpecified ? m_dayOfWeek.ToString() : "");
         }
     }
 }
