@@ -256,16 +256,17 @@ namespace AppBalanceMC
 
 		public bool SaveFile(string szXmlPathName)
 		{
+			StreamWriter sw = null;
 			try{
 				XmlSerializer xs;
 
 				xs = new XmlSerializer(typeof(BL_DOCUMENT));
-				StreamWriter sw = new StreamWriter(szXmlPathName, false);
+				sw = new StreamWriter(szXmlPathName, false);
 				xs.Serialize(sw, this); // write object
 				sw.Close();
 				return true;
 			}
-			catch(Exception ex){ MessageBox.Show(ex.ToString()); return false; }
+			catch(Exception ex){ try { if (sw != null) sw.Close(); } catch { } MessageBox.Show(ex.ToString()); return false; }
 		}
 
 		public static BL_DOCUMENT CreateFromFile(string szXmlPathName)
@@ -327,16 +328,17 @@ namespace AppBalanceMC
 
 		public bool SaveFile(string szXmlPathName)
 		{
+			StreamWriter sw = null;
 			try{
 				XmlSerializer xs;
 
 				xs = new XmlSerializer(typeof(BL_APPSETTINGS));
-				StreamWriter sw = new StreamWriter(szXmlPathName, false);
+				sw = new StreamWriter(szXmlPathName, false);
 				xs.Serialize(sw, this); // write object
 				sw.Close();
 				return true;
 			}
-			catch(Exception ex){ MessageBox.Show(ex.ToString()); return false; }
+			catch(Exception ex){ try { if (sw != null) sw.Close(); } catch { } MessageBox.Show(ex.ToString()); return false; }
 		}
 
 		public static BL_APPSETTINGS CreateFromFile(string szXmlPathName)
