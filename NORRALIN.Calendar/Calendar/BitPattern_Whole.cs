@@ -119,7 +119,7 @@ namespace NORRALIN.Calendar
                 {
                     Int32 nHowManyDays
                         = (Int32)((m_Cells[(int)pos.indexWholeCell + 1].date0000
-                                    - m_Cells[(int)pos.indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                                    - m_Cells[(int)pos.indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
                     while (pos.nIndexLoopInDay < nHowManyDays)
                     {
                         pos.indexDayCell = BitPattern_Day.EnumCellIndex.Index0;
@@ -170,7 +170,7 @@ namespace NORRALIN.Calendar
                 return false;
             }
             pos.indexWholeCell = (EnumCellIndex)a;
-            Int32 nHowManyDays = (Int32)((m_Cells[(int)pos.indexWholeCell + 1].date0000 - m_Cells[(int)pos.indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+            Int32 nHowManyDays = (Int32)((m_Cells[(int)pos.indexWholeCell + 1].date0000 - m_Cells[(int)pos.indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
             pos.nIndexLoopInDay = nHowManyDays - 1;
             pos.indexDayCell = BitPattern_Day.EnumCellIndex.Index0;
             atDate0000 = pos.atDateTime = m_Cells[(int)pos.indexWholeCell].date0000 + BDateTimeMisc.UnitTicks_1Day * pos.nIndexLoopInDay;
@@ -195,7 +195,7 @@ namespace NORRALIN.Calendar
                     {
                         Int32 _nHowManyDays
                             = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000
-                                        - m_Cells[(int)pos.indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                                        - m_Cells[(int)pos.indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day);
                         pos.nIndexLoopInDay = _nHowManyDays - 1;
                     }
                     else
@@ -226,7 +226,7 @@ namespace NORRALIN.Calendar
                     {
                         Int32 nHowManyDays
                             = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000
-                                        - m_Cells[(int)pos.indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                                        - m_Cells[(int)pos.indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day);
                         pos.nIndexLoopInDay = nHowManyDays - 1;
                     }
                     else
@@ -571,8 +571,8 @@ namespace NORRALIN.Calendar
             }
 
             int indexWholeCell = _GetFloorIndex(atDate0000);
-            int d = (int)((atDate0000 - m_Cells[(int)indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
-            int nDaysInPreviousCell = (int)((m_Cells[(int)indexWholeCell + 1].date0000 - m_Cells[(int)indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+            int d = (int)((atDate0000 - m_Cells[indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
+            int nDaysInPreviousCell = (int)((m_Cells[indexWholeCell + 1].date0000 - m_Cells[indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
             if (nDaysInPreviousCell != 1)
             {
                 if (d == 0)
@@ -672,8 +672,8 @@ namespace NORRALIN.Calendar
             }
 
             int indexWholeCell = _GetFloorIndex(atDate0000);
-            int d = (int)((atDate0000 - m_Cells[(int)indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
-            int nHowManyDays = (int)((m_Cells[(int)indexWholeCell + 1].date0000 - m_Cells[(int)indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+            int d = (int)((atDate0000 - m_Cells[indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
+            int nHowManyDays = (int)((m_Cells[indexWholeCell + 1].date0000 - m_Cells[indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
             if (d != 0)
             {
                 // cellの途中の日: その日からcellを切る
@@ -888,8 +888,8 @@ namespace NORRALIN.Calendar
             untilDate0000 -= untilDate0000 % BDateTimeMisc.UnitTicks_1Day;
             if (0 <= dayOfWeek && dayOfWeek <= 6)
             {
-                fromDate0000 += ((Int32)dayOfWeek - (int)BDateTimeMisc.DayOfWeek(fromDate0000) + 7) % 7 * BDateTimeMisc.UnitTicks_1Day;
-                untilDate0000 -= ((int)BDateTimeMisc.DayOfWeek(untilDate0000) - (Int32)dayOfWeek + 7) % 7 * BDateTimeMisc.UnitTicks_1Day;
+                fromDate0000 += (dayOfWeek - (int)BDateTimeMisc.DayOfWeek(fromDate0000) + 7) % 7 * BDateTimeMisc.UnitTicks_1Day;
+                untilDate0000 -= ((int)BDateTimeMisc.DayOfWeek(untilDate0000) - dayOfWeek + 7) % 7 * BDateTimeMisc.UnitTicks_1Day;
             }
             else
             {
@@ -919,7 +919,7 @@ namespace NORRALIN.Calendar
                 }
                 for (; j <= (Int32)BDateTimeMisc.DayOfWeek(untilDate0000); ++j)
                 {
-                    newRecord.bDayOfWeek[j] = j == (Int32)dayOfWeek || dayOfWeek < 0;
+                    newRecord.bDayOfWeek[j] = j == dayOfWeek || dayOfWeek < 0;
                 }
                 for (; j < 7; ++j)
                 {
@@ -952,7 +952,7 @@ namespace NORRALIN.Calendar
                 }
                 for (; j < 7; ++j)
                 {
-                    newRecord.bDayOfWeek[j] = j == (Int32)dayOfWeek || dayOfWeek < 0;
+                    newRecord.bDayOfWeek[j] = j == dayOfWeek || dayOfWeek < 0;
                 }
                 newRecord.fromTime = fromTime;
                 newRecord.toTime = toTime;
@@ -974,7 +974,7 @@ namespace NORRALIN.Calendar
                     newRecord.Event = eThe1stEvent;
                     for (j = 0; j < 7; ++j)
                     {
-                        newRecord.bDayOfWeek[j] = j == (Int32)dayOfWeek || dayOfWeek < 0;
+                        newRecord.bDayOfWeek[j] = j == dayOfWeek || dayOfWeek < 0;
                     }
                     newRecord.fromTime = fromTime;
                     newRecord.toTime = toTime;
@@ -993,7 +993,7 @@ namespace NORRALIN.Calendar
                 newRecord.Event = eThe1stEvent;
                 for (j = 0; j <= (Int32)BDateTimeMisc.DayOfWeek(untilDate0000); ++j)
                 {
-                    newRecord.bDayOfWeek[j] = j == (Int32)dayOfWeek || dayOfWeek < 0;
+                    newRecord.bDayOfWeek[j] = j == dayOfWeek || dayOfWeek < 0;
                 }
                 for (; j < 7; ++j)
                 {
@@ -1375,7 +1375,7 @@ namespace NORRALIN.Calendar
                 }
                 else
                 {
-                    Int32 nHowManyDays = (Int32)((current.date0000 - prev.date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                    Int32 nHowManyDays = (Int32)((current.date0000 - prev.date0000) / BDateTimeMisc.UnitTicks_1Day);
                     current.OffTotalJustBefore
                         = prev.OffTotalJustBefore
                             + prev.sharedDayPattern.OFFTotalTicks * nHowManyDays;
@@ -1532,12 +1532,12 @@ namespace NORRALIN.Calendar
             CALPOSITION pos = default(CALPOSITION);
             Answers = new ReadOnlyBitPattern_Day[nHowManyDays];
             pos.indexWholeCell = (EnumCellIndex)this._GetFloorIndex(fromDate0000);
-            pos.nIndexLoopInDay = (Int32)((fromDate0000 - this.wholeCELLs(pos.indexWholeCell).date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+            pos.nIndexLoopInDay = (Int32)((fromDate0000 - this.wholeCELLs(pos.indexWholeCell).date0000) / BDateTimeMisc.UnitTicks_1Day);
             int workCounter = 0;
             while ((int)pos.indexWholeCell < this.wholeCELLCount - 1 && workCounter < nHowManyDays)
             {
                 Int32 nHowManyDays_InSameCell = (Int32)((this.wholeCELLs(pos.indexWholeCell + 1).date0000
-                                                    - this.wholeCELLs(pos.indexWholeCell).date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                                                    - this.wholeCELLs(pos.indexWholeCell).date0000) / BDateTimeMisc.UnitTicks_1Day);
                 while (pos.nIndexLoopInDay < nHowManyDays_InSameCell && workCounter < nHowManyDays)
                 {
                     Answers[workCounter++] = this.wholeCELLs(pos.indexWholeCell).sharedDayPattern;
@@ -1621,7 +1621,7 @@ namespace NORRALIN.Calendar
                 else
                 {
                     Int32 nHowManyDays
-                        = (Int32)((this.wholeCELLs(pos.indexWholeCell + 1).date0000 - this.wholeCELLs(pos.indexWholeCell).date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                        = (Int32)((this.wholeCELLs(pos.indexWholeCell + 1).date0000 - this.wholeCELLs(pos.indexWholeCell).date0000) / BDateTimeMisc.UnitTicks_1Day);
                     while (pos.nIndexLoopInDay < nHowManyDays)
                     {
                         while ((int)pos.indexDayCell < this.wholeCELLs(pos.indexWholeCell).dayCELLCount - 1)
@@ -1655,7 +1655,7 @@ namespace NORRALIN.Calendar
             }
             else
             {
-                pos.atDateTime = m_Cells[(int)m_Cells.Count - 1].date0000;
+                pos.atDateTime = m_Cells[m_Cells.Count - 1].date0000;
                 pos.Event = nextEvent;
                 return true;
             }
@@ -1665,7 +1665,7 @@ namespace NORRALIN.Calendar
             int indexWholeCell = (m_Cells.Count - 1);
             while (indexWholeCell >= 0)
             {
-                if (m_Cells[(int)indexWholeCell].sharedDayPattern.ONTotalTicks > 0)
+                if (m_Cells[indexWholeCell].sharedDayPattern.ONTotalTicks > 0)
                 {
                     break;
                 }
@@ -1725,7 +1725,7 @@ namespace NORRALIN.Calendar
             {
                 Int32 nHowManyDays
                     = (Int32)((this.wholeCELLs((Int32)pos.indexWholeCell + 1).date0000
-                                - this.wholeCELLs((Int32)pos.indexWholeCell).date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                                - this.wholeCELLs((Int32)pos.indexWholeCell).date0000) / BDateTimeMisc.UnitTicks_1Day);
                 pos.nIndexLoopInDay = nHowManyDays - 1;
             }
             Int32 dayCELLLoopIdx = this.wholeCELLs(indexWholeCell).dayCELLCount - 1 - 1;
@@ -1785,7 +1785,7 @@ namespace NORRALIN.Calendar
                     pos.indexDayCell
                         = (BitPattern_Day.EnumCellIndex)(this.wholeCELLs((Int32)pos.indexWholeCell - 1).dayCELLCount - 1 - 1);
                     Int32 nHowManyDaysSkip
-                        = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000 - m_Cells[(int)pos.indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                        = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000 - m_Cells[(int)pos.indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day);
                     pos.nIndexLoopInDay = nHowManyDaysSkip - 1;
                     --pos.indexWholeCell;
                     continue;
@@ -1831,7 +1831,7 @@ namespace NORRALIN.Calendar
                 if (pos.indexWholeCell > 0)
                 {
                     Int32 nHowManyDays
-                        = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000 - m_Cells[(int)pos.indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                        = (Int32)((m_Cells[(int)pos.indexWholeCell].date0000 - m_Cells[(int)pos.indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day);
                     pos.nIndexLoopInDay = nHowManyDays - 1;
                 }
                 else
@@ -1855,7 +1855,7 @@ namespace NORRALIN.Calendar
             else
             {
                 pos.indexWholeCell = (EnumCellIndex)indexWholeCell;
-                pos.nIndexLoopInDay = (Int32)((atDateTime - m_Cells[indexWholeCell].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day);
+                pos.nIndexLoopInDay = (Int32)((atDateTime - m_Cells[indexWholeCell].date0000) / BDateTimeMisc.UnitTicks_1Day);
                 pos.indexDayCell = this.wholeCELLs(indexWholeCell).sharedDayPattern._GetFloorIndex(atDateTime % BDateTimeMisc.UnitTicks_1Day);
             }
             if (this.NextBorder(ref pos))
@@ -1898,13 +1898,13 @@ namespace NORRALIN.Calendar
                     }
                     if (i_nIndexLoopInDay > 0)
                     {
-                        i_indexDayCell = (Int32)(this.wholeCELLs(i_indexWholeCell).dayCELLCount - 1 - 1);
+                        i_indexDayCell = this.wholeCELLs(i_indexWholeCell).dayCELLCount - 1 - 1;
                     }
                     else
                     {
                         if (i_indexWholeCell > 0)
                         {
-                            i_indexDayCell = (Int32)(this.wholeCELLs((i_indexWholeCell - 1)).dayCELLCount - 1 - 1);
+                            i_indexDayCell = this.wholeCELLs(i_indexWholeCell - 1).dayCELLCount - 1 - 1;
                         }
                         else
                         {
@@ -1915,7 +1915,7 @@ namespace NORRALIN.Calendar
                 }
                 if (i_indexWholeCell > 0)
                 {
-                    i_nIndexLoopInDay = (Int32)((m_Cells[i_indexWholeCell].date0000 - m_Cells[i_indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day - 1);
+                    i_nIndexLoopInDay = (Int32)((m_Cells[i_indexWholeCell].date0000 - m_Cells[i_indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day - 1);
                 }
                 else
                 {
@@ -1949,13 +1949,13 @@ namespace NORRALIN.Calendar
                     }
                     if (i_nIndexLoopInDay > 0)
                     {
-                        i_indexDayCell = (Int32)(this.wholeCELLs(i_indexWholeCell).dayCELLCount - 1 - 1);
+                        i_indexDayCell = this.wholeCELLs(i_indexWholeCell).dayCELLCount - 1 - 1;
                     }
                     else
                     {
                         if (i_indexWholeCell > 0)
                         {
-                            i_indexDayCell = (Int32)(this.wholeCELLs((i_indexWholeCell - 1)).dayCELLCount - 1 - 1);
+                            i_indexDayCell = this.wholeCELLs(i_indexWholeCell - 1).dayCELLCount - 1 - 1;
                         }
                         else
                         {
@@ -1966,7 +1966,7 @@ namespace NORRALIN.Calendar
                 }
                 if (i_indexWholeCell > 0)
                 {
-                    i_nIndexLoopInDay = (Int32)((m_Cells[i_indexWholeCell].date0000 - m_Cells[i_indexWholeCell - 1].date0000) / (Int64)BDateTimeMisc.UnitTicks_1Day - 1);
+                    i_nIndexLoopInDay = (Int32)((m_Cells[i_indexWholeCell].date0000 - m_Cells[i_indexWholeCell - 1].date0000) / BDateTimeMisc.UnitTicks_1Day - 1);
                 }
                 else
                 {
@@ -1981,11 +1981,11 @@ namespace NORRALIN.Calendar
         {
             int idxFloor = 0;
             int idxEnd = m_Cells.Count - 1;
-            if (atDateTime >= m_Cells[(int)idxEnd].date0000)
+            if (atDateTime >= m_Cells[idxEnd].date0000)
             {
                 return idxEnd;
             }
-            if (atDateTime <= m_Cells[(int)idxFloor].date0000)
+            if (atDateTime <= m_Cells[idxFloor].date0000)
             {
                 return 0;
             }
@@ -2007,11 +2007,11 @@ namespace NORRALIN.Calendar
         {
             int idxFloor = 0;
             int idxEnd = m_Cells.Count - 1;
-            if (offOffset >= m_Cells[(int)idxEnd].OffTotalJustBefore)
+            if (offOffset >= m_Cells[idxEnd].OffTotalJustBefore)
             {
                 return idxEnd;
             }
-            if (offOffset <= m_Cells[(int)idxFloor].OffTotalJustBefore)
+            if (offOffset <= m_Cells[idxFloor].OffTotalJustBefore)
             {
                 return 0;
             }
@@ -2049,11 +2049,11 @@ namespace NORRALIN.Calendar
         {
             int idxFloor = 0;
             int idxEnd = m_Cells.Count - 1;
-            if (offOffsetByDay >= m_Cells[(int)idxEnd].OffTotalJustBeforeByDay)
+            if (offOffsetByDay >= m_Cells[idxEnd].OffTotalJustBeforeByDay)
             {
                 return idxEnd;
             }
-            if (offOffsetByDay <= m_Cells[(int)idxFloor].OffTotalJustBeforeByDay)
+            if (offOffsetByDay <= m_Cells[idxFloor].OffTotalJustBeforeByDay)
             {
                 return 0;
             }
@@ -2091,11 +2091,11 @@ namespace NORRALIN.Calendar
         {
             int idxFloor = 0;
             int idxEnd = m_Cells.Count - 1;
-            if (onOffset >= m_Cells[(int)idxEnd].OnTotalJustBefore)
+            if (onOffset >= m_Cells[idxEnd].OnTotalJustBefore)
             {
                 return -1;
             }
-            if (onOffset <= m_Cells[(int)idxFloor].OnTotalJustBefore)
+            if (onOffset <= m_Cells[idxFloor].OnTotalJustBefore)
             {
                 return 0;
             }
@@ -2137,11 +2137,11 @@ namespace NORRALIN.Calendar
         {
             int idxFloor = 0;
             int idxEnd = m_Cells.Count - 1;
-            if (onOffsetByDay >= m_Cells[(int)idxEnd].OnTotalJustBeforeByDay)
+            if (onOffsetByDay >= m_Cells[idxEnd].OnTotalJustBeforeByDay)
             {
                 return -1;
             }
-            if (onOffsetByDay <= m_Cells[(int)idxFloor].OnTotalJustBeforeByDay)
+            if (onOffsetByDay <= m_Cells[idxFloor].OnTotalJustBeforeByDay)
             {
                 return 0;
             }
