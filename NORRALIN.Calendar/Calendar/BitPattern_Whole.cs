@@ -292,12 +292,12 @@ namespace NORRALIN.Calendar
                 }
                 else
                 {
-                    ReadOnlyBitPattern_Day xxx = outDayPattern1 != null ? outDayPattern1 : outDayPattern2;
+                    ReadOnlyBitPattern_Day presentDayPattern = outDayPattern1 != null ? outDayPattern1 : outDayPattern2;
                     switch (type_0Or_1And_2Xor)
                     {
-                        case 0: newDayPattern = xxx; break;
+                        case 0: newDayPattern = presentDayPattern; break;
                         case 1: newDayPattern = ReadOnlyBitPattern_Day.AllOFF; break;
-                        default: newDayPattern = ReadOnlyBitPattern_Day.Xor(xxx, ReadOnlyBitPattern_Day.AllOFF); break;
+                        default: newDayPattern = ReadOnlyBitPattern_Day.Xor(presentDayPattern, ReadOnlyBitPattern_Day.AllOFF); break;
                     }
                 }
                 for (i = 0, atDate0000 = outDate0000From; i < 2; atDate0000 = outDate0000To, ++i)
@@ -1047,7 +1047,7 @@ namespace NORRALIN.Calendar
             }
             m_Phase1s.Sort(new _ComparerPhase1Record());
 
-            Dictionary<int, BitPattern_Whole._Phase1Record> m_TempDictionary = new Dictionary<int, BitPattern_Whole._Phase1Record>();
+            Dictionary<int, BitPattern_Whole._Phase1Record> activeRecords = new Dictionary<int, BitPattern_Whole._Phase1Record>();
             BitPattern_Day workDayPattern = new BitPattern_Day();
             int indexCurrent = 0;
             int nPhase1sCount = m_Phase1s.Count;
@@ -1063,11 +1063,11 @@ namespace NORRALIN.Calendar
                     {
                         case EnumCalEvent._EventOffStart:
                         case EnumCalEvent.EventOnStart:
-                            m_TempDictionary.Add(m_Phase1s[indexNext].ID, m_Phase1s[indexNext]);
+                            activeRecords.Add(m_Phase1s[indexNext].ID, m_Phase1s[indexNext]);
                             break;
                         case EnumCalEvent.EventOnFinish:
                         case EnumCalEvent._EventOffFinish:
-                            m_TempDictionary.Remove(m_Phase1s[indexNext].ID);
+                            activeRecords.Remove(m_Phase1s[indexNext].ID);
                             break;
                     }
                 }
@@ -1075,11 +1075,11 @@ namespace NORRALIN.Calendar
                 for (int i = 0; i < 7; ++i)
                 {
                     workDayPattern.Initialize();
-                    foreach (_Phase1Record eachM_P1Record in m_TempDictionary.Values)
+                    foreach (_Phase1Record activeRecord in activeRecords.Values)
                     {
-                        if (eachM_P1Record.bDayOfWeek[i])
+                        if (activeRecord.bDayOfWeek[i])
                         {
-                            workDayPattern.Phase1(eachM_P1Record.fromTime, eachM_P1Record.toTime, eachM_P1Record.Event == EnumCalEvent.EventOnStart);
+                            workDayPattern.Phase1(activeRecord.fromTime, activeRecord.toTime, activeRecord.Event == EnumCalEvent.EventOnStart);
                         }
                     }
                     workDayPattern.Phase2();
@@ -1472,25 +1472,25 @@ namespace NORRALIN.Calendar
         /// </summary>
         public Int64 GetDateFromOrdinalON24Day(int year1900_3500, int month1_12, int iOrdinal1_N, bool bCountFromEndOfMonth)
         {
-            DateTime busyDay;
+            DateTime restDay;
             if (!bCountFromEndOfMonth)
             {
-                busyDay = new DateTime(year1900_3500, month1_12, 1);
-                busyDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(busyDay.Ticks) + iOrdinal1_N - 1, 1));
-                if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
+                restDay = new DateTime(year1900_3500, month1_12, 1);
+                restDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(restDay.Ticks) + iOrdinal1_N - 1, 1));
+                if (restDay.Year == year1900_3500 && restDay.Month == month1_12)
                 {
-                    return busyDay.Ticks;
+                    return restDay.Ticks;
                 }
                 return -1;
             }
             else
             {
-                busyDay = new DateTime(year1900_3500, month1_12, 1);
-                busyDay = busyDay.AddMonths(1);
-                busyDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(busyDay.Ticks) - iOrdinal1_N, 1));
-                if (busyDay.Year == year1900_3500 && busyDay.Month == month1_12)
+                restDay = new DateTime(year1900_3500, month1_12, 1);
+                restDay = restDay.AddMonths(1);
+                restDay = new DateTime(this.ON_OFFSETByDay2TIME(this.TIME2ON_OFFSETByDay(restDay.Ticks) - iOrdinal1_N, 1));
+                if (restDay.Year == year1900_3500 && restDay.Month == month1_12)
                 {
-                    return busyDay.Ticks;
+                    return restDay.Ticks;
                 }
                 return -1;
             }

@@ -8,7 +8,7 @@ namespace NORRALIN.Calendar
         {
             public int id;
             public long offset;
-            public _Phase1Reocrd pcPhase1;
+            public _Phase1Record pcPhase1;
             public int i_0Start_1Finish;
             public static int Compare(_Phase2TempRecord a, _Phase2TempRecord b)
             {
@@ -34,7 +34,7 @@ namespace NORRALIN.Calendar
             public long du;
             public long dateFinish;
         }
-        private class _Phase1Reocrd
+        private class _Phase1Record
         {
             public CalKey key;
             public EnumDuSegmentBorder edsbStart;
@@ -43,7 +43,7 @@ namespace NORRALIN.Calendar
             public EnumDuSegmentBorder edsbFinish;
             public long duFinishLead_Canbe0;
         }
-        private List<_Phase1Reocrd> m_recPhase1;
+        private List<_Phase1Record> m_recPhase1;
         private List<_Phase2Record> m_recPhase2;
         private long m_duIADUAI;
         private long m_SetupI_ES;
@@ -295,22 +295,22 @@ namespace NORRALIN.Calendar
         public long DateMinusDate(long atDateTime1, long atDateTime2, CalendarPool Pool, CalKey keyBackground)
         {
             SingleCalendar sc = new SingleCalendar();
-            long fmlta, swap;
+            long sign, swap;
             if (atDateTime1 > atDateTime2)
             {
                 swap = atDateTime1;
                 atDateTime1 = atDateTime2;
                 atDateTime2 = swap;
-                fmlta = -1;
+                sign = -1;
             }
             else
             {
-                fmlta = 1;
+                sign = 1;
             }
             if (m_recPhase2.Count == 0)
             {
                 sc.SelectCalendar(Pool, keyBackground);
-                return sc.DateMinusDate(atDateTime2, atDateTime1) * fmlta;
+                return sc.DateMinusDate(atDateTime2, atDateTime1) * sign;
             }
             long result;
             if (atDateTime1 < m_SetupI_ES)
@@ -318,7 +318,7 @@ namespace NORRALIN.Calendar
                 if (atDateTime2 <= m_SetupI_ES)
                 {
                     sc.SelectCalendar(Pool, keyBackground);
-                    return sc.DateMinusDate(atDateTime2, atDateTime1) * fmlta;
+                    return sc.DateMinusDate(atDateTime2, atDateTime1) * sign;
                 }
                 else
                 {
@@ -339,7 +339,7 @@ namespace NORRALIN.Calendar
                                 result += m_recPhase2[i].du;
                             }
                         }
-                        return result * fmlta;
+                        return result * sign;
                     }
                     else
                     {
@@ -347,7 +347,7 @@ namespace NORRALIN.Calendar
                         result = sc.DateMinusDate(m_SetupI_ES, atDateTime1);
                         result += m_duIADUAI;
                         result += sc.DateMinusDate(atDateTime2, m_TidyI_EF);
-                        return result * fmlta;
+                        return result * sign;
                     }
                 }
             }
@@ -385,7 +385,7 @@ namespace NORRALIN.Calendar
                                 result2 += m_recPhase2[i].du;
                             }
                         }
-                        return (result2 - result) * fmlta;
+                        return (result2 - result) * sign;
                     }
                     else
                     {
@@ -406,13 +406,13 @@ namespace NORRALIN.Calendar
                         result = m_duIADUAI - result;
                         sc.SelectCalendar(Pool, keyBackground);
                         result += sc.DateMinusDate(atDateTime2, m_TidyI_EF);
-                        return result * fmlta;
+                        return result * sign;
                     }
                 }
                 else
                 {
                     sc.SelectCalendar(Pool, keyBackground);
-                    return sc.DateMinusDate(atDateTime2, atDateTime1) * fmlta;
+                    return sc.DateMinusDate(atDateTime2, atDateTime1) * sign;
                 }
             }
         }
@@ -421,7 +421,7 @@ namespace NORRALIN.Calendar
 
         public MultiCalendar()
         {
-            m_recPhase1 = new List<_Phase1Reocrd>();
+            m_recPhase1 = new List<_Phase1Record>();
             m_recPhase2 = new List<_Phase2Record>();
             m_SetupI_ES = 0;
             m_duIADUAI = 0;
@@ -442,7 +442,7 @@ namespace NORRALIN.Calendar
             long Du_Canbe0,
             EnumDuSegmentBorder edsbFinish, long duFinishLead_Canbe0)
         {
-            _Phase1Reocrd pr = new _Phase1Reocrd();
+            _Phase1Record pr = new _Phase1Record();
             pr.key = new CalKey(key);
             pr.edsbStart = edsbStart;
             pr.duStartLead_Canbe0 = duStartLead_Canbe0;
@@ -641,12 +641,12 @@ namespace NORRALIN.Calendar
         }
         private void _CreatePHASE2Cells(
             CalendarPool Pool,
-            ref DUSEGMENTS incnstDus, List<_Phase1Reocrd> inRecPhase1, List<_Phase2Record> outRecPhase2)
+            ref DUSEGMENTS incnstDus, List<_Phase1Record> inRecPhase1, List<_Phase2Record> outRecPhase2)
         {
             List<_Phase2TempRecord> recPhase2Temp = new List<_Phase2TempRecord>();
             Dictionary<int, CalKey> idC = new Dictionary<int, CalKey>();
             CalKeyBuilder ckb = new CalKeyBuilder();
-            _Phase1Reocrd recPhase1;
+            _Phase1Record recPhase1;
             _Phase2Record recPhase2;
             _Phase2TempRecord rt1 = null;
             _Phase2TempRecord rt2 = null;

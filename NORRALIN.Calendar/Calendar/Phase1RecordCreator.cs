@@ -288,9 +288,9 @@ namespace NORRALIN.Calendar
                                 ReadOnlyBitPattern_Day newday = new ReadOnlyBitPattern_Day(curr);
 
                                 long atEnd = whole.wholeCELLs(indep.indexWholeCell+1).date0000;
-                                int ddddd = (int)BDateTimeMisc.DayOfWeek(atFrag0FromDate0000);
+                                int dayOfWeekFrag0 = (int)BDateTimeMisc.DayOfWeek(atFrag0FromDate0000);
                                 CALPOSITION indepX = new CALPOSITION();
-                                for(long atIndep = BDateTimeMisc.CeilDayOfWeek(whole.wholeCELLs(indep.indexWholeCell).date0000, ddddd); atIndep < atEnd; atIndep += TicksPerWeek) {
+                                for(long atIndep = BDateTimeMisc.CeilDayOfWeek(whole.wholeCELLs(indep.indexWholeCell).date0000, dayOfWeekFrag0); atIndep < atEnd; atIndep += TicksPerWeek) {
                                     whole._EnsureIndependentDailyBorder(atIndep, ref indepX);
                                     whole.wholeCELLs(indepX.indexWholeCell).sharedDayPattern = newday;
                                 }
