@@ -27,7 +27,7 @@ namespace NORRALIN.Calendar
         private static Int64 CELLValue7FFFFFFF = BDateTimeMisc.MaxTicks;
         #endregion
 
-        #region 2013-12-25用 -- _GetDateFromOrdinalON24Day, _GetDateFromOrdinalNotON24Day を実装するための関数
+        #region GetDateFromOrdinalON24Day, GetDateFromOrdinalNotON24Day を実装するための関数
         public Int64 TIME2OFF_OFFSET(Int64 atDateTime)
         {
             int indexWholeCell = this._GetFloorIndex(atDateTime);
@@ -472,7 +472,7 @@ namespace NORRALIN.Calendar
                 }
                 else if (off_offset % bpDay.OFFTotalTicks == 0)
                 {
-                    n = Math.Max(0, (int)(off_offset / bpDay.OFFTotalTicks) - 1); // Max(0,)は 000章[5]_pから
+                    n = Math.Max(0, (int)(off_offset / bpDay.OFFTotalTicks) - 1);
                 }
                 else
                 {
@@ -511,7 +511,7 @@ namespace NORRALIN.Calendar
                 }
                 else if (on_offset % bpDay.ONTotalTicks == 0)
                 {
-                    n = Math.Max(0, (int)(on_offset / bpDay.ONTotalTicks) - 1); // Max(0,)は 000章[5]_pから
+                    n = Math.Max(0, (int)(on_offset / bpDay.ONTotalTicks) - 1);
                 }
                 else
                 {

@@ -90,7 +90,7 @@ namespace NORRALIN.Calendar
         /// <summary>
         /// convert key-builder to key
         /// </summary>
-        /// <returns>CALENDARKEY</returns>
+        /// <returns>CalKey</returns>
         public CalKey ToCALKEY()
         {
             return new CalKey(m_sortedkeys);
@@ -270,7 +270,7 @@ namespace NORRALIN.Calendar
 
             return 0;
         }
-        #region IEquatable<CALENDARKEY> Members
+        #region IEquatable<CalKey> Members
         public bool Equals(CalKey other)
         {
             return CalKey.Compare(this, other) == 0;
